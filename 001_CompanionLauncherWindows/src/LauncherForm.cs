@@ -322,6 +322,7 @@ public sealed class LauncherForm : Form
                     input = choice;
                     break;
                 case OptionKind.Text:
+                case OptionKind.Path:
                     var text = new TextBox { Text = value.GetString() ?? "", BackColor = palette.Surface, ForeColor = palette.Text, BorderStyle = BorderStyle.FixedSingle };
                     text.TextChanged += delegate { SetOption(option.Id, JsonSerializer.SerializeToElement(text.Text)); };
                     input = text;
@@ -546,7 +547,7 @@ public sealed class LauncherForm : Form
             {
                 // NoPrefix keeps an ampersand in a label from being drawn as a mnemonic underline.
                 TextRenderer.DrawText(args.Graphics, choice.Items[args.Index]!.ToString(), choice.Font,
-                    new(args.Bounds.X + 6, args.Bounds.Y, args.Bounds.Width - 12, args.Bounds.Height),
+                    new Rectangle(args.Bounds.X + 6, args.Bounds.Y, args.Bounds.Width - 12, args.Bounds.Height),
                     (args.State & DrawItemState.Selected) == 0 ? palette.Text : palette.Accent,
                     TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
             }

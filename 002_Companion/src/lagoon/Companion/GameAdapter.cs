@@ -39,7 +39,7 @@ public sealed class GameAdapter : JsonGameAdapterBase
                 "Choose the actual Lagoon (USA).sfc or .smc file, not its folder or a ZIP. First launch opens a file picker and prepares the game automatically."),
             new OptionDefinition("config.path", "Game", "Native settings file", OptionKind.Path,
                 OptionValue.From(Path.Combine(Project, PreviewPackage ? "local/config.ini" : "build/config.ini")),
-                "After first setup, native saves and settings stay beside the game.")}, NativeSettings.Options], PreviewPackage);
+                "After first setup, native saves and settings stay beside the game.")}, .. NativeSettings.Options], PreviewPackage);
     /// <summary>
     /// The data root is chosen in this order: the explicit argument, then COMPANION_DATA_ROOT, then
     /// a folder inside the package for previews or the desktop location otherwise.
@@ -73,7 +73,7 @@ public sealed class GameAdapter : JsonGameAdapterBase
             throw new InvalidDataException("This is not the supported clean Lagoon USA ROM. Use the original unpatched 1 MiB USA release; QoL changes are already built in.");
         return Path.GetFullPath(path);
     }
-    public async Task ImportRomAsync(string path, IProgress<OperationProgress>? progress, CancellationToken cancellationToken)
+    public async Task ImportRomAsync(string path, IProgress<OperationProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         // Hashing runs off the calling thread. The token can only stop the check before it starts,
         // not midway.
