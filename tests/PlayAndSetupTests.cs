@@ -52,7 +52,7 @@ public sealed class PlayAndSetupTests
     }
 
     [Fact]
-    public void APortablePackageMustHoldThisGamesOwnExecutable()
+    public async Task APortablePackageMustHoldThisGamesOwnExecutable()
     {
         string root = Folder();
         string executable = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "game")).FullName, "LagoonSNESRecomp");
@@ -71,7 +71,7 @@ public sealed class PlayAndSetupTests
         Assert.Equal("Download the Lagoon package for this operating system and architecture.", Refusal(platform: "other-x64"));
         Assert.Equal("The game executable differs from this package. Extract a fresh release.", Refusal(hash: "00"));
         Assert.Equal("The game is not executable. Extract the release preserving Unix permissions.", Refusal());
-        Assert.Equal(0, SetupProcessRunner.RunAsync(new("chmod", null, ["u+x", executable]), CancellationToken.None).GetAwaiter().GetResult().ExitCode);
+        Assert.Equal(0, (await SetupProcessRunner.RunAsync(new("chmod", null, ["u+x", executable]), CancellationToken.None)).ExitCode);
         PortablePackageChecks.Validate(root);
     }
 }
