@@ -10,7 +10,7 @@ public sealed class JsonSettingsStore(string path)
     public SettingsSnapshot Read()
     {
         var values = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
-        byte[]? bytes = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        byte[]? bytes = Bytes();
         if (bytes is not null)
         {
             using JsonDocument document = JsonDocument.Parse(bytes);
@@ -22,7 +22,7 @@ public sealed class JsonSettingsStore(string path)
     /// <summary>Replaces the file with the values unless it changed since expectedRevision was read.</summary>
     public void Write(IReadOnlyDictionary<string, JsonElement> values, string expectedRevision)
     {
-        if (Revision(File.Exists(path) ? File.ReadAllBytes(path) : null) != expectedRevision) throw new SettingsConflictException();
+        if (Revision(Bytes()) != expectedRevision) throw new SettingsConflictException();
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // The temp file sits beside the target, so the move replaces it in one step.
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -33,6 +33,8 @@ public sealed class JsonSettingsStore(string path)
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
+
+    private byte[]? Bytes() => File.Exists(path) ? File.ReadAllBytes(path) : null;
 
     private static string Revision(byte[]? bytes) => bytes is null ? "missing" : Convert.ToHexString(SHA256.HashData(bytes));
 }
