@@ -67,7 +67,7 @@ public sealed class OptionPagesTests
     [Fact]
     public void EnhancedPixelsOnAndThenOffRestoresTheSavedGraphicsKeys()
     {
-        const string config = "[Graphics]\nRenderer = software\nOutputMethod = SDL\nLinearFiltering = 0\n[Lagoon]\n";
+        const string config = "[Graphics]\nRenderer = software\nOutputMethod = SDL\nLinearFiltering = 1\n[Lagoon]\n";
         var game = new NativeGame(config);
         game.Write("game/assets/shaders/lagoon-epx.glslp", "preset");
         game.Write("game/assets/shaders/lagoon-epx.glsl", "shader");
@@ -77,9 +77,15 @@ public sealed class OptionPagesTests
         Assert.Contains("Shader = " + Path.Combine(game.Root, "game/assets/shaders/lagoon-epx.glslp"), game.Read("game/config.ini"));
         Assert.True(controller.Snapshot.Values["video.enhanced-pixels"].GetBoolean());
 
+        Assert.Contains("LinearFiltering = 0", game.Read("game/config.ini"));
+
         controller.SetOption("video.enhanced-pixels", OptionValue.From(false));
         controller.Apply();
         Assert.Equal(config, game.Read("game/config.ini"));
+        // An unrelated Apply leaves the restored filtering as it is.
+        controller.SetOption("video.vsync", OptionValue.From(false));
+        controller.Apply();
+        Assert.Contains("LinearFiltering = 1", game.Read("game/config.ini"));
     }
 
     [Theory]

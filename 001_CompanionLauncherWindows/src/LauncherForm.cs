@@ -667,8 +667,8 @@ public sealed class LauncherForm : Form
         }
         if (exited)
         {
-            // Only these pages show data a finished game can change.
-            if (currentPage is "play" or "achievements") ShowPage(currentPage);
+            // Only these pages show data or actions a finished game can change.
+            if (currentPage is "play" or "achievements" or "setup") ShowPage(currentPage);
             Notify("Game closed. Your progress is ready to view.");
         }
         RefreshActions();

@@ -437,9 +437,10 @@ internal static class NativeSettings
             ini.SetIni(field.Section, field.Key, field.Option.Kind == OptionKind.Boolean ? (values[field.Id].GetBoolean() ? "1" : "0")
                 : field.Option.Kind == OptionKind.Integer ? values[field.Id].GetInt32().ToString(CultureInfo.InvariantCulture)
                 : values[field.Id].GetString()!);
-        // LinearFiltering always ends as "0" after Apply, including after a restore above. The
-        // check keeps an otherwise unchanged config from being marked as edited.
-        if (ini.IniValue("Graphics", "LinearFiltering") != "0") ini.SetIni("Graphics", "LinearFiltering", "0");
+        // While Enhanced pixels is on, LinearFiltering ends as "0" after Apply; a restore above or
+        // the user's own value stays otherwise. The check keeps an otherwise unchanged config from
+        // being marked as edited.
+        if (values[EnhancedPixels.Id].GetBoolean() && ini.IniValue("Graphics", "LinearFiltering") != "0") ini.SetIni("Graphics", "LinearFiltering", "0");
         foreach (var id in Features) if (values["qol." + id].GetRawText() != current.Values["qol." + id].GetRawText())
             mods.SetFeature(id, values["qol." + id].GetBoolean());
         ApplyRewards(current, values, mods);
