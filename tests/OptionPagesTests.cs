@@ -76,7 +76,6 @@ public sealed class OptionPagesTests
         controller.Apply();
         Assert.Contains("Shader = " + Path.Combine(game.Root, "game/assets/shaders/lagoon-epx.glslp"), game.Read("game/config.ini"));
         Assert.True(controller.Snapshot.Values["video.enhanced-pixels"].GetBoolean());
-
         Assert.Contains("LinearFiltering = 0", game.Read("game/config.ini"));
 
         controller.SetOption("video.enhanced-pixels", OptionValue.From(false));
