@@ -154,17 +154,17 @@ public sealed class GameAdapter : JsonGameAdapterBase
         }
         // When either path changes, only launcher-side values are written. Native values in the
         // same request are not applied to the newly chosen files.
-        var paths = new[] { "engine.path", "config.path" }.Any(key => values[key].GetString() != current.Values[key].GetString());
-        if (paths) NativeSettings.ValidateSources(values);
-        var nativeValues = stored.Values.Where(x => !NativeSettings.IsNative(x.Key))
+        var pathsChanged = new[] { "engine.path", "config.path" }.Any(key => values[key].GetString() != current.Values[key].GetString());
+        if (pathsChanged) NativeSettings.ValidateSources(values);
+        var launcherValues = stored.Values.Where(x => !NativeSettings.IsNative(x.Key))
             .ToDictionary(x => x.Key, x => x.Value.Clone(), StringComparer.Ordinal);
-        foreach (var kvp in values.Where(x => !NativeSettings.IsNative(x.Key))) nativeValues[kvp.Key] = kvp.Value.Clone();
-        if (paths) { Store(profile).Write(nativeValues, stored.Revision); return; }
+        foreach (var kvp in values.Where(x => !NativeSettings.IsNative(x.Key))) launcherValues[kvp.Key] = kvp.Value.Clone();
+        if (pathsChanged) { Store(profile).Write(launcherValues, stored.Revision); return; }
         // Native values are applied with a second revision check and the launcher-store write
         // passed in as callbacks.
         NativeSettings.Apply(current, values, () =>
         { if (ReadSettings(profile).Revision != expectedRevision) throw new SettingsConflictException(); },
-            () => Store(profile).Write(nativeValues, stored.Revision));
+            () => Store(profile).Write(launcherValues, stored.Revision));
     }
     public override Readiness CheckReady(ProfileDescriptor profile, IReadOnlyDictionary<string, JsonElement> values)
     {
