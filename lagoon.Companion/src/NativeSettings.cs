@@ -87,8 +87,8 @@ internal static class NativeSettings
         // Controls holds twelve comma-separated buttons in PadKeys order. A missing key uses
         // PadDefaults, and any other count throws.
         var pad = ini.IniValue("GamepadMap", "Controls")?.Split(',').Select(x => x.Trim()).ToArray() ?? PadDefaults;
-        if (pad.Length != 12) throw new InvalidDataException("Native controller Controls must contain twelve assignments.");
-        for (var i = 0; i < 12; i++) snapshot.Values["pad." + PadKeys[i]] = OptionValue.From(pad[i]);
+        if (pad.Length != PadKeys.Length) throw new InvalidDataException("Native controller Controls must contain twelve assignments.");
+        for (var i = 0; i < PadKeys.Length; i++) snapshot.Values["pad." + PadKeys[i]] = OptionValue.From(pad[i]);
     }
 
     private static void ValidateInput(IReadOnlyDictionary<string, JsonElement> values)
