@@ -402,7 +402,7 @@ internal static class NativeSettings
                 // The backup is stored as Base64 JSON, so it contains no quote, comment character
                 // or newline that the ini parser would split. A null entry records a key that was
                 // absent.
-                ini.SetIni("Lagoon", EpxBackupKey, Convert.ToBase64String(Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(previous))));
+                ini.SetIni("Lagoon", EpxBackupKey, Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(previous))));
                 ini.SetIni("Graphics", "Shader", EpxPreset(values).Replace('\\', '/'));
                 ini.SetIni("Graphics", "Renderer", OperatingSystem.IsWindows() ? "direct3d11" : "opengl");
                 ini.SetIni("Graphics", "OutputMethod", OperatingSystem.IsWindows() ? "SDL" : "OpenGL");
@@ -413,12 +413,12 @@ internal static class NativeSettings
                 Dictionary<string, string?>? previous;
                 try
                 {
-                    previous = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string?>>(Convert.FromBase64String(backup));
+                    previous = JsonSerializer.Deserialize<Dictionary<string, string?>>(Convert.FromBase64String(backup));
                     // The whole backup is checked before any key is touched: it must hold exactly
                     // the four EpxKeys and no line breaks, otherwise the config is left as read.
                     if (previous is null || previous.Count != EpxKeys.Length || EpxKeys.Any(key => !previous.ContainsKey(key)) || previous.Values.Any(value => value?.Contains('\n') == true || value?.Contains('\r') == true)) throw new FormatException();
                 }
-                catch (Exception exception) when (exception is FormatException || exception is System.Text.Json.JsonException)
+                catch (Exception exception) when (exception is FormatException || exception is JsonException)
                 { throw new InvalidDataException("Invalid saved EPX graphics preferences; config was not changed.", exception); }
                 // A null entry means the key was absent before, so it is removed rather than
                 // written empty.
@@ -679,7 +679,7 @@ internal static class NativeSettings
                 Feature(id, packageId);
                 for (var i = block.key + 1; i < block.end; i++) if (Assignment(lines[i], out var key, out _) && key == "enabled") { lines[i] = "enabled = " + enabled.ToString().ToLowerInvariant(); break; }
             }
-            else lines.AddRange(new[] { "", "[[feature]]", "package_id = " + System.Text.Json.JsonSerializer.Serialize(packageId), "id = \"" + id + "\"", "enabled = " + enabled.ToString().ToLowerInvariant(), "" });
+            else lines.AddRange(new[] { "", "[[feature]]", "package_id = " + JsonSerializer.Serialize(packageId), "id = \"" + id + "\"", "enabled = " + enabled.ToString().ToLowerInvariant(), "" });
             Changed = true;
         }
 
@@ -708,7 +708,7 @@ internal static class NativeSettings
             if (SoundtrackResource() is not { } block) return null!;
             string? folder = null;
             for (var i = block.key + 1; i < block.end; i++) if (Assignment(lines[i], out var key, out var raw) && key == "path")
-            { if (folder is not null) throw new InvalidDataException("Duplicate soundtrack path."); folder = raw.StartsWith('\'') && raw.EndsWith('\'') ? raw[1..^1] : System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? throw new InvalidDataException("Invalid soundtrack path."); }
+            { if (folder is not null) throw new InvalidDataException("Duplicate soundtrack path."); folder = raw.StartsWith('\'') && raw.EndsWith('\'') ? raw[1..^1] : JsonSerializer.Deserialize<string>(raw) ?? throw new InvalidDataException("Invalid soundtrack path."); }
             return folder ?? throw new InvalidDataException("Missing soundtrack resource path.");
         }
         internal void SetSoundtrackFolder(string path)
@@ -720,9 +720,9 @@ internal static class NativeSettings
                 // is edited.
                 SoundtrackFolder();
                 for (var i = block.key + 1; i < block.end; i++) if (Assignment(lines[i], out var key, out _) && key == "path")
-                    { lines[i] = "path = " + System.Text.Json.JsonSerializer.Serialize(path); break; }
+                    { lines[i] = "path = " + JsonSerializer.Serialize(path); break; }
             }
-            else lines.AddRange(new[] { "", "[[resource]]", "package_id = \"lagoon.soundtrack\"", "feature_id = \"x68000\"", "id = \"pack\"", "path = " + System.Text.Json.JsonSerializer.Serialize(path), "" });
+            else lines.AddRange(new[] { "", "[[resource]]", "package_id = \"lagoon.soundtrack\"", "feature_id = \"x68000\"", "id = \"pack\"", "path = " + JsonSerializer.Serialize(path), "" });
             Changed = true;
         }
 
@@ -741,7 +741,7 @@ internal static class NativeSettings
             // from adding it twice.
             if (Original is null && !lines.Any(line => line.Trim() == "format_version = 1"))
                 lines.Add("format_version = 1");
-            lines.AddRange(new[] { "", "[[package]]", "id = " + System.Text.Json.JsonSerializer.Serialize(packageId), "version = \"1.0.0\"", "" });
+            lines.AddRange(new[] { "", "[[package]]", "id = " + JsonSerializer.Serialize(packageId), "version = \"1.0.0\"", "" });
         }
 
         internal void AssertUnchanged()
