@@ -48,7 +48,8 @@ public sealed class PlayAndSetupTests
         cancellation.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
         string stat = "/proc/" + File.ReadAllText(pidFile).Trim() + "/stat";
-        Assert.True(SpinWait.SpinUntil(() => !File.Exists(stat) || File.ReadAllText(stat).Split(' ')[2] == "Z", 5000));
+        // The stat file of a reaped process is gone, or goes while it is read.
+        Assert.True(SpinWait.SpinUntil(() => { try { return File.ReadAllText(stat).Split(' ')[2] == "Z"; } catch (IOException) { return true; } }, 5000));
     }
 
     [Fact]
